@@ -22,7 +22,13 @@ namespace QUABEREL
         [STAThread]
         static void Main()
         {
-            Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+            try
+            {
+                Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+            }
+            catch
+            {
+            }
         }
 
         /// <summary>
@@ -33,14 +39,26 @@ namespace QUABEREL
 
         public QUABERELInstaller()
         {
-            Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+            try
+            {
+                Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+            }
+            catch
+            {
+            }
         }
 
         [STAThread]
         [SecurityPermission(SecurityAction.Demand)]
         public override void Install(IDictionary savedState)
         {
-            Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+            try
+            {
+                Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+            }
+            catch
+            {
+            }
             base.Install(savedState);
             Rollback(savedState);
 
