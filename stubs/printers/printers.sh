@@ -13,7 +13,7 @@ start)
         name="$(basename "$conf" .conf)"
         mkdir -p "$state/$name"
         [ -f "$state/$name/pid" ] && kill -0 "$(cat "$state/$name/pid")" 2>/dev/null && continue
-        SNMP_PERSISTENT_DIR="$state/$name" snmpd -C -c "$conf" -p "$state/$name/pid" -LF 0-4 "$state/$name/log"
+        SNMP_PERSISTENT_DIR="$state/$name" "$(command -v snmpd || echo /usr/sbin/snmpd)" -C -c "$conf" -p "$state/$name/pid" -LF 0-4 "$state/$name/log"
     done
     # snmpd answers once its socket is open
     for i in $(seq 50); do
