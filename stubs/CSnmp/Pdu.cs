@@ -102,7 +102,7 @@ namespace CSnmp
             {
                 var binding = new BerReader(bindings.Next(AsnType.SEQUENCE));
                 var oid = new Oid(Ber.ReadOid(binding.Next(AsnType.OBJECTIDENTIFIER)));
-                byte[] value = binding.Next(out byte valueType, out _);
+                byte[] value = binding.Next(out byte valueType);
                 pdu.VbList.Add(new Vb(oid, AsnType.Decode(valueType, value)));
             }
             return pdu;
@@ -131,7 +131,7 @@ namespace CSnmp
             var reader = new BerReader(new BerReader(message).Next(AsnType.SEQUENCE));
             var version = (SnmpVersion)reader.NextInteger();
             reader.Next(AsnType.OCTETSTRING);
-            byte[] pdu = reader.Next(out byte type, out _);
+            byte[] pdu = reader.Next(out byte type);
             return new SnmpPacket(version, Pdu.Decode(type, pdu));
         }
     }

@@ -74,8 +74,11 @@ namespace CSnmp
             pdu.GiveRequestId();
             if (parameters.Version != SnmpVersion.Ver3)
             {
-                byte[] answer = Exchange(SnmpPacket.EncodeCommunity(parameters.Version, parameters.Community, pdu), reply => SnmpPacket.DecodeCommunity(reply).Pdu.RequestId == pdu.RequestId);
-                return answer == null ? null : SnmpPacket.DecodeCommunity(answer);
+                return Exchange(SnmpPacket.EncodeCommunity(parameters.Version, parameters.Community, pdu), reply =>
+                {
+                    SnmpPacket packet = SnmpPacket.DecodeCommunity(reply);
+                    return packet.Pdu.RequestId == pdu.RequestId ? packet : null;
+                });
             }
 
             if (engineId == null && !Discover(parameters))
@@ -127,30 +130,31 @@ namespace CSnmp
                 data = Ber.Octets(Encrypt(parameters.Privacy, scoped, boots, time, out privParams));
             byte[] authParams = new byte[auth ? AuthLength(parameters.Authentication) : 0];
             byte[] secPrefix = Ber.Octets(engineId).Concat(Ber.Integer(boots)).Concat(Ber.Integer(time)).Concat(Ber.Octets(Encoding.UTF8.GetBytes(discovery ? "" : parameters.UserName ?? ""))).ToArray();
-            byte[] security = Ber.Tlv(AsnType.SEQUENCE, secPrefix.Concat(Ber.Octets(authParams)).Concat(Ber.Octets(privParams)).ToArray());
+            byte[] securityContent = secPrefix.Concat(Ber.Octets(authParams)).Concat(Ber.Octets(privParams)).ToArray();
+            byte[] security = Ber.Tlv(AsnType.SEQUENCE, securityContent);
             byte[] header = Ber.Sequence(AsnType.SEQUENCE, Ber.Integer(id), Ber.Integer(65507), Ber.Octets(new[] { (byte)((auth ? 1 : 0) | (priv ? 2 : 0) | 4) }), Ber.Integer(3));
             byte[] message = Ber.Sequence(AsnType.SEQUENCE, Ber.Integer(3), header, Ber.Octets(security), data);
             if (auth)
             {
-                int offset = IndexOf(message, security) + (security.Length - secPrefix.Length - authParams.Length - 2 - privParams.Length - 2) + secPrefix.Length + 2;
+                // the digest's placeholder: after the security parameters' header, the prefix and its own tag and length
+                int offset = IndexOf(message, security) + (security.Length - securityContent.Length) + secPrefix.Length + 2;
                 Array.Copy(Sign(parameters.Authentication, message), 0, message, offset, authParams.Length);
             }
 
-            byte[] answer = Exchange(message, reply => DecodeV3(reply, parameters, out int replyId, false) != null && replyId == id);
-            return answer == null ? null : DecodeV3(answer, parameters, out _, true);
+            return Exchange(message, reply => DecodeV3(reply, parameters, id));
         }
 
-        /// <summary>Reads a v3 message; null when it cannot be read or its digest is wrong.</summary>
-        private SnmpPacket DecodeV3(byte[] message, AgentParameters parameters, out int id, bool keep)
+        /// <summary>Reads the answer to message id; null when it is another, cannot be read or its digest is wrong.</summary>
+        private SnmpPacket DecodeV3(byte[] message, AgentParameters parameters, int id)
         {
-            id = -1;
             try
             {
                 var reader = new BerReader(new BerReader(message).Next(AsnType.SEQUENCE));
                 if (reader.NextInteger() != 3)
                     return null;
                 var header = new BerReader(reader.Next(AsnType.SEQUENCE));
-                id = (int)header.NextInteger();
+                if (header.NextInteger() != id)
+                    return null;
                 header.NextInteger();
                 byte flags = header.Next(AsnType.OCTETSTRING)[0];
                 var security = new BerReader(new BerReader(reader.Next(AsnType.OCTETSTRING)).Next(AsnType.SEQUENCE));
@@ -168,7 +172,7 @@ namespace CSnmp
                     if (!Sign(parameters.Authentication, zeroed).Take(authParams.Length).SequenceEqual(authParams))
                         return null;
                 }
-                byte[] data = reader.Next(out byte type, out _);
+                byte[] data = reader.Next(out byte type);
                 if (type == AsnType.OCTETSTRING)
                     data = new BerReader(Decrypt(parameters.Privacy, data, boots, time, privParams)).Next(AsnType.SEQUENCE);
                 else if (type != AsnType.SEQUENCE)
@@ -176,8 +180,8 @@ namespace CSnmp
                 var scoped = new BerReader(data);
                 scoped.Next(AsnType.OCTETSTRING);
                 scoped.Next(AsnType.OCTETSTRING);
-                byte[] pdu = scoped.Next(out byte pduType, out _);
-                if (keep && (engineId.Length == 0 || (PduType)pduType == PduType.Report))
+                byte[] pdu = scoped.Next(out byte pduType);
+                if (engineId.Length == 0 || (PduType)pduType == PduType.Report)
                 {
                     if (engineId.Length == 0)
                         engineId = replyEngine;
@@ -193,8 +197,8 @@ namespace CSnmp
             }
         }
 
-        /// <summary>Sends the message, retried as the target says, until an answer matches.</summary>
-        private byte[] Exchange(byte[] message, Func<byte[], bool> matches)
+        /// <summary>Sends the message, retried as the target says, until a reply decodes as its answer.</summary>
+        private SnmpPacket Exchange(byte[] message, Func<byte[], SnmpPacket> decode)
         {
             byte[] buffer = new byte[65535];
             for (int attempt = 0; attempt <= retries; attempt++)
@@ -214,17 +218,17 @@ namespace CSnmp
                     {
                         break;
                     }
-                    byte[] reply = buffer.Take(size).ToArray();
-                    bool match = false;
+                    SnmpPacket answer = null;
                     try
                     {
-                        match = ((IPEndPoint)from).Address.Equals(endPoint.Address) && matches(reply);
+                        if (((IPEndPoint)from).Address.Equals(endPoint.Address))
+                            answer = decode(buffer.Take(size).ToArray());
                     }
                     catch (Exception e) when (!(e is SnmpException))
                     {
                     }
-                    if (match)
-                        return reply;
+                    if (answer != null)
+                        return answer;
                 }
             }
             return null;
@@ -359,8 +363,13 @@ namespace CSnmp
         private static int IndexOf(byte[] data, byte[] part)
         {
             for (int i = 0; i + part.Length <= data.Length; i++)
-                if (data.Skip(i).Take(part.Length).SequenceEqual(part))
+            {
+                int j = 0;
+                while (j < part.Length && data[i + j] == part[j])
+                    j++;
+                if (j == part.Length)
                     return i;
+            }
             return -1;
         }
     }
