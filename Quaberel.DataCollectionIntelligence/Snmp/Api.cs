@@ -72,7 +72,7 @@ namespace Quaberel.DataCollectionIntelligence.Snmp
                 var reader = new SnmpReader(this, target);
                 string description = reader.GetText("1.3.6.1.2.1.1.1.0");
                 // A device that does not answer, or has no Printer MIB, is no printer.
-                if (description == "" || reader.Walk("1.3.6.1.2.1.43").Count == 0)
+                if (description == "" || !reader.Walk("1.3.6.1.2.1.43").Any())
                     return auditInfo;
 
                 Set(auditInfo.PrinterName, reader, "1.3.6.1.2.1.1.5.0");

@@ -32,10 +32,9 @@ namespace Quaberel.DataCollectionIntelligence.Snmp
 
         public string GetText(string oid) => Get(oid)?.ToString().Trim() ?? string.Empty;
 
-        /// <summary>Every value below root, by GetNext; the last OID part of each is its key.</summary>
-        public List<Vb> Walk(string root)
+        /// <summary>The values below root, by GetNext, read as they are asked for.</summary>
+        public IEnumerable<Vb> Walk(string root)
         {
-            var result = new List<Vb>();
             var rootOid = new Oid(root);
             Oid oid = rootOid;
             while (true)
@@ -44,11 +43,11 @@ namespace Quaberel.DataCollectionIntelligence.Snmp
                 pdu.VbList.Add(oid);
                 SnmpPacket answer = api.Request(target, pdu);
                 if (answer == null || answer.Pdu.ErrorStatus != 0 || answer.Pdu.VbList.Count == 0)
-                    return result;
+                    yield break;
                 Vb vb = answer.Pdu.VbList[0];
                 if (!rootOid.IsRootOf(vb.Oid) || vb.Value is Null)
-                    return result;
-                result.Add(vb);
+                    yield break;
+                yield return vb;
                 oid = vb.Oid;
             }
         }
