@@ -57,16 +57,7 @@ namespace QUABEREL
                         appTrace.Write(TypeTrace.Error, "Unknown task: " + Value("Task"));
                         return 2;
                     }
-                    SeldaTia seldaTia = CreateSeldaTia(appTrace, task);
-                    seldaTia.sParameter1 = Value("Parameter1");
-                    seldaTia.sParameter2 = Value("Parameter2");
-                    seldaTia.sParameter3 = Value("Parameter3");
-                    seldaTia.sParameter4 = Value("Parameter4");
-                    seldaTia.sParameter5 = Value("Parameter5");
-                    seldaTia.sOperationId = Value("OperationId");
-                    seldaTia.sRequester = Value("Requester");
-                    seldaTia.sSNMPBroadcast = Value("Broadcast");
-                    seldaTia.sIPAddress = Value("IPAddress");
+                    SeldaTia seldaTia = CreateSeldaTia(appTrace, task, Value);
                     if (task == Task.DiscoveryScan && seldaTia.sSNMPBroadcast != "")
                         seldaTia.StartScanBroadcast();
                     else if (task == Task.Mibwalk)
@@ -99,8 +90,11 @@ namespace QUABEREL
             return conf.AgentIsRegistered;
         }
 
-        /// <summary>The scanner as the agent runs it, its folders made and its api served by SnmpApiFactory.</summary>
-        public static SeldaTia CreateSeldaTia(AppTrace appTrace, Task task)
+        /// <summary>
+        /// The scanner as the agent runs it, its folders made and its api served by SnmpApiFactory;
+        /// value gives each argument ("" when absent).
+        /// </summary>
+        public static SeldaTia CreateSeldaTia(AppTrace appTrace, Task task, Func<string, string> value)
         {
             Directory.CreateDirectory(sPathAbsolute + @"\Traces");
             Directory.CreateDirectory(sPathAbsolute + @"\Archives\" + task);
@@ -114,15 +108,15 @@ namespace QUABEREL
             {
                 task = task,
                 iRangeConnection = settings.QuaberelParameter.RangeConnection > 0 ? settings.QuaberelParameter.RangeConnection : 10,
-                sParameter1 = string.Empty,
-                sParameter2 = string.Empty,
-                sParameter3 = string.Empty,
-                sParameter4 = string.Empty,
-                sParameter5 = string.Empty,
-                sOperationId = string.Empty,
-                sRequester = string.Empty,
-                sSNMPBroadcast = string.Empty,
-                sIPAddress = string.Empty
+                sParameter1 = value("Parameter1"),
+                sParameter2 = value("Parameter2"),
+                sParameter3 = value("Parameter3"),
+                sParameter4 = value("Parameter4"),
+                sParameter5 = value("Parameter5"),
+                sOperationId = value("OperationId"),
+                sRequester = value("Requester"),
+                sSNMPBroadcast = value("Broadcast"),
+                sIPAddress = value("IPAddress")
             };
         }
     }

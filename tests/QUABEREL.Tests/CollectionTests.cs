@@ -83,7 +83,7 @@ namespace QUABEREL.Tests
         [Fact]
         public void RunSupplyScanReadsTheLevelsAgainThroughTheMakersHandler()
         {
-            SeldaTia seldaTia = Program.CreateSeldaTia(new AppTrace("QUABERELTests"), Task.SuppliesScan);
+            SeldaTia seldaTia = Program.CreateSeldaTia(new AppTrace("QUABERELTests"), Task.SuppliesScan, argument => string.Empty);
             var devices = new List<AuditInfo> { new AuditInfo { Ip = "127.0.0.11", IdentificationFunction = "Kyocera" }, new AuditInfo { Ip = "127.0.0.12", IdentificationFunction = "Brother" } };
             typeof(SeldaTia).GetField("auditInfo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(seldaTia, devices);
 

@@ -263,9 +263,7 @@ namespace QUABEREL.Config
 
         public int GetUniqueCollectedIpCount()
         {
-            var saved = new QUABERELConfIPs(appTrace);
-            saved.GetIps();
-            return saved.QuaberelIPs.Select(ip => ip.ip).Distinct().Count();
+            return Store.Read(FileName, appTrace).Select(line => line.Value.Split('|')[0]).Distinct().Count();
         }
     }
 
