@@ -192,8 +192,10 @@ namespace QUABEREL
                 FileName = "sc.exe",
                 Arguments = args
             };
-            Process process = Process.Start(startInfo);
-            process.WaitForExit();
+            using (Process process = Process.Start(startInfo))
+            {
+                process.WaitForExit();
+            }
         }
 
 
@@ -382,13 +384,19 @@ namespace QUABEREL
                     {
                         foreach (string file in Directory.GetFiles(subfolder, "*.*"))
                         {
-                            File.Delete(file);
+                            try
+                            {
+                                File.Delete(file);
+                            }
+                            catch
+                            {
+                            }
                         }
+                        Directory.Delete(subfolder, true);
                     }
                     catch
                     {
                     }
-                    Directory.Delete(subfolder, true);
                 }
             }
             catch
@@ -398,7 +406,13 @@ namespace QUABEREL
             {
                 foreach (string file in Directory.GetFiles(absolutePath, "*.*"))
                 {
-                    File.Delete(file);
+                    try
+                    {
+                        File.Delete(file);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
             catch

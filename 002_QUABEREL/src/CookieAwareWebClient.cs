@@ -11,11 +11,10 @@ namespace QUABEREL
         public Uri Uri { get; set; }
 
         /// <summary>
-        /// Chains to the container overload first, then sets the 15000 ms (15 second) default.
+        /// Chains to the container overload, which sets the 15000 ms (15 second) default.
         /// </summary>
         public CookieAwareWebClient() : this(new CookieContainer())
         {
-            _timeout = 15000;
         }
         public int Timeout
         {
@@ -32,6 +31,7 @@ namespace QUABEREL
         public CookieAwareWebClient(CookieContainer cookies)
         {
             CookieContainer = cookies;
+            _timeout = 15000;
         }
 
         protected override WebRequest GetWebRequest(Uri address)
@@ -42,10 +42,9 @@ namespace QUABEREL
             objWebRequest.Timeout = _timeout;
             // Only HTTP requests can carry a cookie container.
             if (objWebRequest is HttpWebRequest) (objWebRequest as HttpWebRequest).CookieContainer = CookieContainer;
-            var request = (HttpWebRequest)objWebRequest;
             // Lets gzip or deflate responses reach callers already decompressed.
-            request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-            return request;
+            if (objWebRequest is HttpWebRequest request) request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+            return objWebRequest;
         }
 
         protected override WebResponse GetWebResponse(WebRequest request)

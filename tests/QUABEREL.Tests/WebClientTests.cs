@@ -63,6 +63,8 @@ namespace QUABEREL.Tests
                     client.Timeout = 300;
                     Assert.Throws<WebException>(() => client.DownloadString(new Uri(uri, "slow")));
                 }
+                using (var client = new CookieAwareWebClient(new CookieContainer()))
+                    Assert.Equal("hello", client.DownloadString(uri));
             });
             Assert.StartsWith(";session=S1;", received);
         }
