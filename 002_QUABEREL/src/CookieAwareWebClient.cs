@@ -41,9 +41,12 @@ namespace QUABEREL
             var objWebRequest = base.GetWebRequest(address);
             objWebRequest.Timeout = _timeout;
             // Only HTTP requests can carry a cookie container.
-            if (objWebRequest is HttpWebRequest) (objWebRequest as HttpWebRequest).CookieContainer = CookieContainer;
-            // Lets gzip or deflate responses reach callers already decompressed.
-            if (objWebRequest is HttpWebRequest request) request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+            if (objWebRequest is HttpWebRequest request)
+            {
+                request.CookieContainer = CookieContainer;
+                // Lets gzip or deflate responses reach callers already decompressed.
+                request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+            }
             return objWebRequest;
         }
 
