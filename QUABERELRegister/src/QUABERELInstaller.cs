@@ -69,7 +69,7 @@ namespace QUABEREL
             // Auto start is set after the first start, so the service also comes up at every boot.
             RunSc(String.Format("config \"{0}\" start=auto", "Quaberel Service"));
 
-            RollbackInstallQUABEREL(savedState);
+            StartQUABERELAgent(savedState);
         }
 
         [STAThread]
@@ -115,22 +115,22 @@ namespace QUABEREL
         /// Reads the parameters and starts the agent. The method returns only after the launching
         /// thread has finished.
         /// </summary>
-        public void RollbackInstallQUABEREL(IDictionary stateSaver)
+        public void StartQUABERELAgent(IDictionary stateSaver)
         {
-            var kc = new CustomParameters();
+            var customParameters = new CustomParameters();
             try
             {
                 // If building from the install context throws, the default parameters created
                 // above are kept.
-                kc = new CustomParameters(this.Context);
+                customParameters = new CustomParameters(this.Context);
             }
             catch
             {
             }
 
-            if (kc == null)
+            if (customParameters == null)
             {
-                kc = new CustomParameters();
+                customParameters = new CustomParameters();
             }
 
             // Prefers the culture of the current keyboard input language and falls back to the UI
@@ -149,17 +149,17 @@ namespace QUABEREL
             // The agent is launched on its own STA thread with the culture taken from the input
             // language. The installer thread polls every 500 ms and pumps Windows messages with
             // DoEvents, so the setup UI keeps responding until the thread ends.
-            Thread th =new Thread(() => 
+            Thread setupThread =new Thread(() => 
             { 
-                RunSetupThread(kc, ci);
+                RunSetupThread(customParameters, ci);
                 return;
             });
 
-            th.SetApartmentState(ApartmentState.STA);
-            th.CurrentCulture = ci;
-            th.CurrentUICulture = ci;
-            th.Start();
-            while (th.IsAlive)
+            setupThread.SetApartmentState(ApartmentState.STA);
+            setupThread.CurrentCulture = ci;
+            setupThread.CurrentUICulture = ci;
+            setupThread.Start();
+            while (setupThread.IsAlive)
             {
                 Thread.Sleep(500);
                 Application.DoEvents();
@@ -167,17 +167,17 @@ namespace QUABEREL
         }
 
 
-        private void RunSetupThread(CustomParameters kc, CultureInfo ci)
+        private void RunSetupThread(CustomParameters customParameters, CultureInfo ci)
         {
             string AgentExecutablePath = absolutePath + "\\QUABERELAgent.exe";
             // Builds space-separated key=value arguments with no quoting, e.g. "Startup=Parameters
             // QuaberelUrl=srv.local QuaberelPuk=AB12". The Url and Puk values are never null here
             // because CustomParameters falls back to empty strings.
-            string directionline = "Startup=Parameters" + " QuaberelUrl=" + kc.QuaberelUrl.Trim() + " QuaberelPuk=" + kc.QuaberelPuk.Trim();
+            string commandLine = "Startup=Parameters" + " QuaberelUrl=" + customParameters.QuaberelUrl.Trim() + " QuaberelPuk=" + customParameters.QuaberelPuk.Trim();
 
             // Process.Start does not wait for the agent, so the setup thread ends as soon as the
             // process is launched.
-            Process.Start(AgentExecutablePath, directionline);
+            Process.Start(AgentExecutablePath, commandLine);
         }
 
         /// <summary>
@@ -366,9 +366,9 @@ namespace QUABEREL
             }
             try
             {
-                if (File.Exists(absolutePath + "\\preconf.xml"))
+                if (File.Exists(absolutePath + "\\" + PreconfigurationFileManager.PreconfFileName))
                 {
-                    File.Delete(absolutePath + "\\preconf.xml");
+                    File.Delete(absolutePath + "\\" + PreconfigurationFileManager.PreconfFileName);
                 }
             }
             catch
@@ -426,17 +426,7 @@ namespace QUABEREL
         /// </summary>
         private bool CheckQuaberelManagerProcess()
         {
-            bool processrunning = false;
-            var runningProcessesCount = Process.GetProcessesByName(nameQuaberelManagerProcess).Length;
-            if (runningProcessesCount == 0)
-            {
-                processrunning = false;
-            }
-            else
-            {
-                processrunning = true;
-            }
-            return processrunning;
+            return Process.GetProcessesByName(nameQuaberelManagerProcess).Length != 0;
         }
 
         private void KillQuaberelManagerProcess()
@@ -468,7 +458,7 @@ namespace QUABEREL
 
         public string GetPreconfFilePath()
         {
-            return InstallLocation + "//preconf.xml";
+            return InstallLocation + "//" + PreconfFileName;
         }
 
         public class PropertiesKeys
@@ -520,8 +510,7 @@ namespace QUABEREL
         /// </summary>
         public bool CheckThatConfigurationFileExistsOnInstallLocation()
         {
-            bool exists = System.IO.File.Exists(this.GetPreconfFilePath());
-            return exists;
+            return System.IO.File.Exists(this.GetPreconfFilePath());
         }
 
         public string GetPukFromPreconfFile()
