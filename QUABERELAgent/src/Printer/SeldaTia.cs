@@ -128,9 +128,6 @@ namespace QUABEREL.Printer
                 // Only DiscoveryScan saves anything. Any other task leaves the broadcast results
                 // in memory only.
                 case Task.DiscoveryScan:
-                    ArrayList arIP = new ArrayList();
-                    arIP.Clear();
-
                     // Both lines log the same count in two ways. iTotalAudit counts UDP replies,
                     // and auditInfo.Count is the list size. They can differ if the list was not
                     // empty beforehand.
@@ -264,7 +261,7 @@ namespace QUABEREL.Printer
                     {
                         // ReceiveFrom writes the reply's sender into pEndPoint. That variable is
                         // reused for each reply and read just below.
-                        Size = sSocket.ReceiveFrom(bRecv, 1024, SocketFlags.None, ref pEndPoint);
+                        Size = sSocket.ReceiveFrom(bRecv, bRecv.Length, SocketFlags.None, ref pEndPoint);
 
                         if (Size == -1)
                         {
@@ -319,14 +316,9 @@ namespace QUABEREL.Printer
                     auditInfo[iLoop] = auditinfo;
                 }
             }
-            catch (Exception er)
+            catch
             {
-                // The message is captured and not used, so discovery errors do not reach the
-                // trace.
-                string sError = er.Message;
-            }
-            finally
-            {
+                // Discovery errors do not reach the trace.
             }
         }
 
@@ -488,17 +480,9 @@ namespace QUABEREL.Printer
             string sSendFile = string.Empty;
             bool bSendFile = false;
             bool bRegistered = false;
-            // i counts the targets read from configuration and is only increased. y counts the IPs
-            // saved after discovery.
-            int i = 0;
+            // Counts the IPs saved after discovery.
             int y = 0;
             List<SeldaTiaIP> ListIp = new List<SeldaTiaIP>();
-            ListIp.Clear();
-            ArrayList GListIp = new ArrayList();
-            GListIp.Clear();
-            // This second QUABERELConfAgent is never read; appConf below holds the settings in
-            // use.
-            QUABERELConfAgent kpaxconfagent = new QUABERELConfAgent(appTrace);
 
             // Get data from file configuration
             QUABERELConfAgent appConf = new QUABERELConfAgent(appTrace);
@@ -541,7 +525,6 @@ namespace QUABEREL.Printer
                             if (!string.IsNullOrEmpty(collection.StartIp) && !string.IsNullOrEmpty(collection.EndIp))
                             {
                                 ArrayList arrayIps = QUABERELFunctions.GetIpAdressFromRange(collection.StartIp, collection.EndIp);
-                                i += arrayIps.Count;
 
                                 // Read each IP
                                 for (int iCpt = 0; iCpt < arrayIps.Count; iCpt++)
@@ -580,7 +563,6 @@ namespace QUABEREL.Printer
                         {
                             if (!string.IsNullOrEmpty(collection.StartIp))
                             {
-                                i++;
                                 SeldaTiaIP scanIP = new SeldaTiaIP();
                                 scanIP.ip = collection.StartIp;
                                 scanIP.timeout = collection.SnmpTimeout;
@@ -614,7 +596,6 @@ namespace QUABEREL.Printer
                                 string ip = QUABERELFunctions.ResolveHostnameToIp(collection.StartIp);
                                 if (ip != string.Empty)
                                 {
-                                    i++;
                                     SeldaTiaIP scanIP = new SeldaTiaIP();
                                     scanIP.ip = ip;
                                     scanIP.timeout = collection.SnmpTimeout;
@@ -648,15 +629,9 @@ namespace QUABEREL.Printer
             }
             else
             {
-                // Get saved Ips
-                bool scan_all_IPs = true;
-
-                // An empty sParameter1 means rescan every saved IP. Otherwise it names one saved
-                // IP to scan alone.
-                if ((string.IsNullOrEmpty(sParameter1)))
-                    scan_all_IPs = true;
-                else
-                    scan_all_IPs = false;
+                // Get saved Ips. An empty sParameter1 means rescan every saved IP. Otherwise it
+                // names one saved IP to scan alone.
+                bool scan_all_IPs = string.IsNullOrEmpty(sParameter1);
 
                 if (scan_all_IPs)
                 {
@@ -670,7 +645,6 @@ namespace QUABEREL.Printer
                         // Saved IPs are renumbered by their list position, so collectionIndex here
                         // is a row number and not the original collection.
                         quaberelIp.collectionIndex = iLoop;
-                        i++;
                         ListIp.Add(quaberelIp);
                     }
                 }
@@ -728,13 +702,12 @@ namespace QUABEREL.Printer
                 counter_threadFailedToKill = 0;
                 iProgress++;
 
-                appTrace.Write(TypeTrace.Info, string.Format("[{0}] - Start IP [{1}] - Snmp version [{2}]", i_deviceNumber, ListIp[i_deviceNumber].ip.ToString(), ListIp[i_deviceNumber].version));
+                appTrace.Write(TypeTrace.Info, string.Format("[{0}] - Start IP [{1}] - Snmp version [{2}]", i_deviceNumber, ListIp[i_deviceNumber].ip, ListIp[i_deviceNumber].version));
                 int availableThreadIndex = -1;
 
                 do
                 {
                     anyThreadFailedToKill = false;
-                    availableThreadIndex = -1;
                     // A slot is free when its thread has ended. Threads are not reused; a new
                     // Thread is made for each device.
                     availableThreadIndex = Array.FindIndex(arStatusThread, cl => cl.ThreadItem.IsAlive == false);
@@ -783,7 +756,7 @@ namespace QUABEREL.Printer
                                     {
                                         if (arStatusThread[iLoop].ThreadItem.IsAlive)
                                         {
-                                            var sKillAll = KillThread(arStatusThread[iLoop].DeviceNumber, arStatusThread[iLoop].ThreadNumber, arStatusThread[iLoop].ThreadItem);
+                                            KillThread(arStatusThread[iLoop].DeviceNumber, arStatusThread[iLoop].ThreadNumber, arStatusThread[iLoop].ThreadItem);
                                         }
                                         // A slot whose thread still runs is abandoned, not
                                         // stopped. The old thread keeps running and may still add
@@ -832,7 +805,7 @@ namespace QUABEREL.Printer
                                 {
                                     if (arStatusThread[iLoop].ThreadItem.IsAlive)
                                     {
-                                        var sKillAll = KillThread(arStatusThread[iLoop].DeviceNumber, arStatusThread[iLoop].ThreadNumber, arStatusThread[iLoop].ThreadItem);
+                                        KillThread(arStatusThread[iLoop].DeviceNumber, arStatusThread[iLoop].ThreadNumber, arStatusThread[iLoop].ThreadItem);
                                     }
                                     arStatusThread[iLoop].ThreadItem = null;
                                     arStatusThread[iLoop] = null;
@@ -935,11 +908,7 @@ namespace QUABEREL.Printer
                         {
                             Thread.Sleep(250);
                         }
-                        catch (Exception er)
-                        {
-                            string sError = er.Message;
-                        }
-                        finally
+                        catch
                         {
                         }
                     }
@@ -969,7 +938,7 @@ namespace QUABEREL.Printer
                     {
                         if (auditInfo[iLoop].PrinterManufacturer.value != "")
                         {
-                            SeldaTiaIP quaberelIp = ListIp.Find(cl => cl.ip == auditInfo[iLoop].Ip.ToString() && cl.collectionIndex == auditInfo[iLoop].collectionIndex);
+                            SeldaTiaIP quaberelIp = ListIp.Find(cl => cl.ip == auditInfo[iLoop].Ip && cl.collectionIndex == auditInfo[iLoop].collectionIndex);
                             if (quaberelIp != null)
                             {
                                 kpaxconfips.QuaberelIPs.Add(quaberelIp);
@@ -1053,20 +1022,6 @@ namespace QUABEREL.Printer
                     // The data file is always version "2" (pipe-separated). The JSON "3" layout in
                     // CreateFile is never chosen from here.
                     string _version = "2";
-
-                    try
-                    {
-                        // This object is not used, and the try cannot fail on version lookup;
-                        // _version stays "2".
-                        QUABERELCommunication kpaxversion = new QUABERELCommunication(appTrace);
-                        _version = "2";
-                    }
-                    catch (Exception e)
-                    {
-                        //default version
-                        _version = "2";
-                        appTrace.Write(TypeTrace.Exception, "Error request server version: " + e.Message);
-                    }
 
                     // Test if file is available
                     try
@@ -1152,8 +1107,7 @@ namespace QUABEREL.Printer
         /// <param name="args"></param>
         private void RunFullScan(object args)
         {
-            Array arguments;
-            arguments = (Array)args;
+            Array arguments = (Array)args;
             SeldaTiaIP scanIP = (SeldaTiaIP)arguments.GetValue(0);
             Task _task = (Task)arguments.GetValue(1);
             int index = (int)arguments.GetValue(2);
@@ -1324,8 +1278,7 @@ namespace QUABEREL.Printer
                 {
                     try
                     {
-                        string sTempFile = files[i].FullName.ToString();
-                        string sTemp = string.Empty;
+                        string sTempFile = files[i].FullName;
 
                         appTrace.Write(TypeTrace.Info, "File to be sent: " + sTempFile);
                         // Start(path) reuses the sender made for the main file, applied to another
@@ -1377,14 +1330,12 @@ namespace QUABEREL.Printer
                 using (StreamReader file = QUABERELFunctions.DecryptFile(sFileToBeSent, "<file-encryption-key>"))
                 {
                     string line = string.Empty;
-                    string temp = string.Empty;
 
                     while ((line = file.ReadLine()) != null)
                     {
                         if (line.StartsWith("Type"))
                         {
-                            temp = QUABERELFunctions.ExtractValueFromLine(line);
-                            typeScan = temp;
+                            typeScan = QUABERELFunctions.ExtractValueFromLine(line);
                         }
                     }
                 }
@@ -1528,12 +1479,6 @@ namespace QUABEREL.Printer
                 }
                 else 
                 {
-                    // The plotter flag is set twice by the same test; one check is enough.
-                    if (auditInfo[iLoop].DeviceType.value == "Plt")
-                    {
-                        bPlt = true;
-                    }
-
                     if (auditInfo[iLoop].DeviceType.value == "Plt")
                     {
                         bPlt = true;
@@ -2121,11 +2066,8 @@ namespace QUABEREL.Printer
         private string CreateHeaderCsvText(string agentID, string sPukCode, Task sType, int iNumberPrinters, string sLastDate, string sOperationId, string sRequester, params string[] sParameter)
         {
             string sData = string.Empty;
-            string _version = string.Empty;
 
-            _version = Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Build.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.MinorRevision.ToString();
-
-            sData = "AgentVersion [" + _version + "]" + "\r\n";
+            sData = "AgentVersion [" + versionProgramm + "]" + "\r\n";
             sData += "AgentID [" + agentID + "]" + "\r\n";
             sData += "PUK [" + sPukCode + "]" + "\r\n";
             sData += "Type [" + sType.ToString() + "]" + "\r\n";
@@ -2173,12 +2115,9 @@ namespace QUABEREL.Printer
         private string CreateHeaderJsonText(string agentID, string sPukCode, Task sType, int iNumberPrinters, string sLastDate, string sOperationId, string sRequester, params string[] sParameter)
         {
             string sData = string.Empty;
-            string _version = string.Empty;
-
-            _version = Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Build.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.MinorRevision.ToString();
 
             sData = "{";
-            sData += "\"agent_version\": \"" + _version + "\", ";
+            sData += "\"agent_version\": \"" + versionProgramm + "\", ";
             sData += "\"agent_ID\": \"" + agentID + "\", ";
             sData += "\"agent_puk\": \"" + sPukCode + "\", ";
             sData += "\"type_scan\": \"" + sType.ToString() + "\", ";
@@ -2303,7 +2242,7 @@ namespace QUABEREL.Printer
                 }
 
                 sTemp += "\"" + Entry + "\": ";
-                sTemp += "{ \"value\": \"" + Value.ToString().Replace("\"", "\\\"") + "\", \"origin\": { \"code\": \"None\" } }";
+                sTemp += "{ \"value\": \"" + Value.Replace("\"", "\\\"") + "\", \"origin\": { \"code\": \"None\" } }";
                 commaAdded = true;
             }
 
@@ -2352,7 +2291,7 @@ namespace QUABEREL.Printer
                 }
 
                 sTemp += "\"" + Entry + "\": ";
-                sTemp += "{ \"value\": \"" + info_String.value.ToString().Replace("\"", "\\\"") + "\", ";
+                sTemp += "{ \"value\": \"" + info_String.value.Replace("\"", "\\\"") + "\", ";
                 sTemp += "\"origin\": { \"code\": \"" + info_String.origin.code.ToString() + "\"";
                 sTemp += GenerateJsonOrigin(info_String.origin);
                 sTemp += "} }";
@@ -2389,9 +2328,6 @@ namespace QUABEREL.Printer
 
             try
             {
-                // Version
-                string _version = Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Build.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.MinorRevision.ToString();
-
                 // Generate file
                 sFileName = sPathAbsolute + @"\" + _sLocalId + "-" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture) + "-1" + ".agent.uncrypted";
                 sFileNameEncrypt = sPathAbsolute + @"\" + _sLocalId + "-" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture) + "-1" + ".agent.quaberel";
@@ -2415,7 +2351,7 @@ namespace QUABEREL.Printer
                 writer = new StreamWriter(sFileName, false);
 
                 // Add INFO
-                writer.WriteLine("AgentVersion [" + _version + "]");
+                writer.WriteLine("AgentVersion [" + versionProgramm + "]");
                 writer.WriteLine("AgentID [" + _sLocalId + "]");
                 writer.WriteLine("PUK [" + _sPukCode + "]");
                 writer.WriteLine("Type [" + task.ToString() + "]");
@@ -2563,19 +2499,8 @@ namespace QUABEREL.Printer
                     TempPdu.MaxRepetitions = 5;
                 }
 
-                int loop = 0;
-
                 while (oidWalk != null) 
                 {
-                    // Increment
-                    loop++;
-
-                    // loop counts requests modulo 100 and is not read anywhere else.
-                    if (loop == 100)
-                    {
-                        loop = 0;
-                    }
-
                     // Request ID must be incremented
                     if (TempPdu.RequestId != 0)
                     {
@@ -2848,9 +2773,6 @@ namespace QUABEREL.Printer
 
             try
             {
-                // Version
-                string _version = Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Build.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.MinorRevision.ToString();
-
                 // Generate file
                 sFileName = sPathAbsolute + @"\" + _sLocalId + "-" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture) + "-2" + ".agent.uncrypted";
                 sFileNameEncrypt = sPathAbsolute + @"\" + _sLocalId + "-" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture) + "-2" + ".agent.quaberel";
@@ -2860,7 +2782,7 @@ namespace QUABEREL.Printer
                 writer = new StreamWriter(sFileName, false);
 
                 // Add INFO
-                writer.WriteLine("AgentVersion [" + _version + "]");
+                writer.WriteLine("AgentVersion [" + versionProgramm + "]");
                 writer.WriteLine("AgentID [" + _sLocalId + "]");
                 writer.WriteLine("PUK [" + _sPukCode + "]");
                 writer.WriteLine("Type [" + task.ToString() + "]");
@@ -3238,7 +3160,7 @@ namespace QUABEREL.Printer
                 float f = BitConverter.ToSingle(floatVals, 0);
 
                 // Round to 1 digit
-                result = (double)Math.Round(f, 1);
+                result = Math.Round(f, 1);
             }
             catch
             {
