@@ -53,7 +53,7 @@ namespace QUABEREL.Printer
         /// </summary>
         private string sPathAbsolute = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location).TrimEnd('\\');
         private string sPathLogFiles = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location).TrimEnd('\\') + @"\Traces";
-        private string versionProgramm = Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Build.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.MinorRevision.ToString();
+        private string versionProgram = Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Build.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.MinorRevision.ToString();
         private AppTrace appTrace = null;
         private IApi api = null;
 
@@ -65,7 +65,7 @@ namespace QUABEREL.Printer
         {
             appTrace = _appTrace;
             this.api = api;
-            appTrace.Write(TypeTrace.Info, "Version QUABEREL Scan: " + versionProgramm);
+            appTrace.Write(TypeTrace.Info, "Version QUABEREL Scan: " + versionProgram);
         }
 
         /// <summary>
@@ -249,10 +249,9 @@ namespace QUABEREL.Printer
 
                 // We fix the end destination
                 IPEndPoint aimEndPoint = new IPEndPoint(IPAddress.Parse(broadcast), 161);
-                EndPoint iAimEndPoint = aimEndPoint;
 
                 // Send request
-                sSocket.SendTo(bBuff, iAimEndPoint);
+                sSocket.SendTo(bBuff, aimEndPoint);
 
                 // Collect the answers
                 while (!stop)
@@ -331,12 +330,11 @@ namespace QUABEREL.Printer
         /// <returns></returns>
         private bool KillThread(int device, int number, Thread thread)
         {
-            bool killThread = true;
+            bool threadAlive = true;
             int killAttempts = 3;
 
             while (killAttempts > 0)
             {
-                killThread = true;
                 try
                 {
                     thread.Abort();
@@ -350,19 +348,19 @@ namespace QUABEREL.Printer
                 }
 
                 // Each later variant runs only while the thread is still alive.
-                killThread = thread.IsAlive;
-                if (killThread)
-                    killThread = KillTheThreadWithSecurityDemand(device, number, thread);
-                if (killThread)
-                    killThread = KillTheThreadWithSecurityAssert(device, number, thread);
-                if (killThread)
-                    killThread = KillTheThreadWithSecurityInheritanceDemand(device, number, thread);
-                if (killThread)
-                    killThread = KillTheThreadWithSecurityLinkDemand(device, number, thread);
-                if (killThread)
-                    killThread = KillTheThreadWithPermitOnly(device, number, thread);
+                threadAlive = thread.IsAlive;
+                if (threadAlive)
+                    threadAlive = KillTheThreadWithSecurityDemand(device, number, thread);
+                if (threadAlive)
+                    threadAlive = KillTheThreadWithSecurityAssert(device, number, thread);
+                if (threadAlive)
+                    threadAlive = KillTheThreadWithSecurityInheritanceDemand(device, number, thread);
+                if (threadAlive)
+                    threadAlive = KillTheThreadWithSecurityLinkDemand(device, number, thread);
+                if (threadAlive)
+                    threadAlive = KillTheThreadWithPermitOnly(device, number, thread);
 
-                if (!killThread)
+                if (!threadAlive)
                 {
                     // If the thread is no more alive, exit the loop
                     break;
@@ -481,7 +479,7 @@ namespace QUABEREL.Printer
             bool bSendFile = false;
             bool bRegistered = false;
             // Counts the IPs saved after discovery.
-            int y = 0;
+            int iIpToSave = 0;
             List<SeldaTiaIP> ListIp = new List<SeldaTiaIP>();
 
             // Get data from file configuration
@@ -728,9 +726,9 @@ namespace QUABEREL.Printer
                         foreach (var item in manageThreads)
                         {
                             appTrace.Write(TypeTrace.Info, string.Format("[{0}] - [{1}] - Before kill thread during process", item.DeviceNumber, item.ThreadNumber));
-                            var sThreadKillStatus = KillThread(item.DeviceNumber, item.ThreadNumber, item.ThreadItem);
+                            var bThreadAlive = KillThread(item.DeviceNumber, item.ThreadNumber, item.ThreadItem);
                             appTrace.Write(TypeTrace.Info, string.Format("[{0}] - [{1}] - After kill thread during process", item.DeviceNumber, item.ThreadNumber));
-                            if (!sThreadKillStatus)
+                            if (!bThreadAlive)
                             {
                                 appTrace.Write(TypeTrace.Info, string.Format("[{0}] - [{1}] - Thread ended correctly during process", item.DeviceNumber, item.ThreadNumber));
                             }
@@ -845,9 +843,9 @@ namespace QUABEREL.Printer
                         if (DateTime.Now - item.ThreadStart > ThreadDurationToRun)
                         {
                             appTrace.Write(TypeTrace.Info, string.Format("[{0}] - [{1}] - Before kill thread after process", item.DeviceNumber, item.ThreadNumber));
-                            var sThreadKillStatus = KillThread(item.DeviceNumber, item.ThreadNumber, item.ThreadItem);
+                            var bThreadAlive = KillThread(item.DeviceNumber, item.ThreadNumber, item.ThreadItem);
                             appTrace.Write(TypeTrace.Info, string.Format("[{0}] - [{1}] - After kill thread after process", item.DeviceNumber, item.ThreadNumber));
-                            if (!sThreadKillStatus)
+                            if (!bThreadAlive)
                             {
                                 appTrace.Write(TypeTrace.Info, string.Format("[{0}] - [{1}] - Thread ended correctly after process", item.DeviceNumber, item.ThreadNumber));
                             }
@@ -927,7 +925,7 @@ namespace QUABEREL.Printer
             switch (task)
             {
                 case Task.DiscoveryScan:
-                    y = 0;
+                    iIpToSave = 0;
                     QUABERELConfIPs kpaxconfips = new QUABERELConfIPs(appTrace);
                     kpaxconfips.QuaberelIPs.Clear();
 
@@ -942,13 +940,13 @@ namespace QUABEREL.Printer
                             if (quaberelIp != null)
                             {
                                 kpaxconfips.QuaberelIPs.Add(quaberelIp);
-                                y++;
+                                iIpToSave++;
                                 appTrace.Write(TypeTrace.Info, "Device: " + auditInfo[iLoop].PrinterManufacturer.value + " " + auditInfo[iLoop].Ip);
                             }
                         }
                     }
 
-                    appTrace.Write(TypeTrace.Info, string.Format("Number of IP to save: {0}", y));
+                    appTrace.Write(TypeTrace.Info, string.Format("Number of IP to save: {0}", iIpToSave));
                     // As in the broadcast path, the saved list is replaced by this run's finds
                     // only.
                     kpaxconfips.SetIps();
@@ -958,9 +956,9 @@ namespace QUABEREL.Printer
 
                     appTrace.Write(TypeTrace.Info, string.Format("Number of IP saved: {0} (include unique IP: {1})", saveCount, uniqueSaveCount));
 
-                    if (saveCount != y)
+                    if (saveCount != iIpToSave)
                     {
-                        appTrace.Write(TypeTrace.Error, string.Format("Not all IP are saved in DB! {0} IP are discovered but only {1} are saved. Please check if error occur during saving process.", y, saveCount));
+                        appTrace.Write(TypeTrace.Error, string.Format("Not all IP are saved in DB! {0} IP are discovered but only {1} are saved. Please check if error occur during saving process.", iIpToSave, saveCount));
                     }
 
                     // Write last date in file DateLastStatus
@@ -968,7 +966,7 @@ namespace QUABEREL.Printer
                     // Slot 1 is discovery, the same slot the broadcast path writes.
                     kpaxconflastdate.SetLastDate(1, sLastDate);
 
-                    appTrace.Write(TypeTrace.Info, "Number of devices: " + y.ToString());
+                    appTrace.Write(TypeTrace.Info, "Number of devices: " + iIpToSave.ToString());
 
                     // Call API to transmit last date of status
                     try
@@ -1462,7 +1460,7 @@ namespace QUABEREL.Printer
                 sData += "\r\n";
             }
 
-            int y = 0;
+            int iDeviceWritten = 0;
             bool bComma = false;
             // bComma says whether the next JSON field needs a leading comma. It is reset at the
             // start of each nested object.
@@ -1488,16 +1486,16 @@ namespace QUABEREL.Printer
 
                     if (serverVersion == "3")
                     {
-                        // y marks that a device object was already written, so later objects get a
-                        // leading comma inside the devices array.
-                        if (y > 0)
+                        // iDeviceWritten marks that a device object was already written, so later
+                        // objects get a leading comma inside the devices array.
+                        if (iDeviceWritten > 0)
                         {
                             sTemp += ", {";
                         }
                         else
                         {
                             sTemp += "{";
-                            y = 1;
+                            iDeviceWritten = 1;
                         }
                         bComma = true;
 
@@ -2067,7 +2065,7 @@ namespace QUABEREL.Printer
         {
             string sData = string.Empty;
 
-            sData = "AgentVersion [" + versionProgramm + "]" + "\r\n";
+            sData = "AgentVersion [" + versionProgram + "]" + "\r\n";
             sData += "AgentID [" + agentID + "]" + "\r\n";
             sData += "PUK [" + sPukCode + "]" + "\r\n";
             sData += "Type [" + sType.ToString() + "]" + "\r\n";
@@ -2117,7 +2115,7 @@ namespace QUABEREL.Printer
             string sData = string.Empty;
 
             sData = "{";
-            sData += "\"agent_version\": \"" + versionProgramm + "\", ";
+            sData += "\"agent_version\": \"" + versionProgram + "\", ";
             sData += "\"agent_ID\": \"" + agentID + "\", ";
             sData += "\"agent_puk\": \"" + sPukCode + "\", ";
             sData += "\"type_scan\": \"" + sType.ToString() + "\", ";
@@ -2351,7 +2349,7 @@ namespace QUABEREL.Printer
                 writer = new StreamWriter(sFileName, false);
 
                 // Add INFO
-                writer.WriteLine("AgentVersion [" + versionProgramm + "]");
+                writer.WriteLine("AgentVersion [" + versionProgram + "]");
                 writer.WriteLine("AgentID [" + _sLocalId + "]");
                 writer.WriteLine("PUK [" + _sPukCode + "]");
                 writer.WriteLine("Type [" + task.ToString() + "]");
@@ -2471,49 +2469,49 @@ namespace QUABEREL.Printer
 
                 // Here is where the snmp request is formed. We make a veriable pair object, using the 
                 // walk Oid.
-                Pdu TempPdu = null;
+                Pdu pdu = null;
 
                 // v1 walks one OID per GetNext. v2 and v3 ask for 5 bindings per GetBulk.
                 if (_SnmpParameters.snmpVersion == SnmpVersion.Ver1)
                 {
-                    TempPdu = new Pdu(PduType.GetNext);
+                    pdu = new Pdu(PduType.GetNext);
                 }
 
                 if (_SnmpParameters.snmpVersion == SnmpVersion.Ver2)
                 {
                     // Bulk SnmpV2
-                    TempPdu = new Pdu(PduType.GetBulk);
-                    TempPdu.NonRepeaters = 0;
-                    TempPdu.MaxRepetitions = 5;
+                    pdu = new Pdu(PduType.GetBulk);
+                    pdu.NonRepeaters = 0;
+                    pdu.MaxRepetitions = 5;
                 }
 
                 if (_SnmpParameters.snmpVersion == SnmpVersion.Ver3)
                 {
                     // Hybrid Snmp V1 V3
-                    TempPdu = new Pdu(PduType.Get);
-                    TempPdu.VbList.Clear();
-                    TempPdu.VbList.Add("1.3.6.1.2.1.1.1.0");
+                    pdu = new Pdu(PduType.Get);
+                    pdu.VbList.Clear();
+                    pdu.VbList.Add("1.3.6.1.2.1.1.1.0");
 
-                    TempPdu = new Pdu(PduType.GetBulk);
-                    TempPdu.NonRepeaters = 0;
-                    TempPdu.MaxRepetitions = 5;
+                    pdu = new Pdu(PduType.GetBulk);
+                    pdu.NonRepeaters = 0;
+                    pdu.MaxRepetitions = 5;
                 }
 
                 while (oidWalk != null) 
                 {
                     // Request ID must be incremented
-                    if (TempPdu.RequestId != 0)
+                    if (pdu.RequestId != 0)
                     {
-                        TempPdu.RequestId += 1;
+                        pdu.RequestId += 1;
                     }
 
                     // Each request carries only the last OID returned, so the walk goes on from
                     // there.
-                    TempPdu.VbList.Clear();
-                    TempPdu.VbList.Add(oidWalk);
+                    pdu.VbList.Clear();
+                    pdu.VbList.Add(oidWalk);
                     
                     // Send
-                    SnmpPacket response = api.Request(target, TempPdu);
+                    SnmpPacket response = api.Request(target, pdu);
                     
                     // Jump over an interface entry which does not answer
                     if (response == null)
@@ -2782,7 +2780,7 @@ namespace QUABEREL.Printer
                 writer = new StreamWriter(sFileName, false);
 
                 // Add INFO
-                writer.WriteLine("AgentVersion [" + versionProgramm + "]");
+                writer.WriteLine("AgentVersion [" + versionProgram + "]");
                 writer.WriteLine("AgentID [" + _sLocalId + "]");
                 writer.WriteLine("PUK [" + _sPukCode + "]");
                 writer.WriteLine("Type [" + task.ToString() + "]");
@@ -2826,11 +2824,11 @@ namespace QUABEREL.Printer
 
                         // FileShare.ReadWrite lets logs still open by the tracer be read.
                         StreamReader sr = new StreamReader(File.Open(currentFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                        string ensemble = sr.ReadToEnd();
+                        string fileContent = sr.ReadToEnd();
                         sr.Close();
                         sr.Dispose();
 
-                        writer.WriteLine(ensemble);
+                        writer.WriteLine(fileContent);
                     }
 
                     datefrom = datefrom.AddDays(-1);
