@@ -52,8 +52,7 @@ namespace QUABEREL
 
         protected override WebResponse GetWebResponse(WebRequest request)
         {
-            var response = base.GetWebResponse(request);
-            return response;
+            return base.GetWebResponse(request);
         }
     }
 }
