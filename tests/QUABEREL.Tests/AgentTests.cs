@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUABEREL.Tests
 {
-    /// <summary>The agent's jobs, each run as QUABERELAgent.exe in a fresh folder against the printers and the server.</summary>
+    /// <summary>The agent's commands, each run as QUABERELAgent.exe in a fresh folder against the printers and the server.</summary>
     [Collection("Printers")]
     public class AgentTests
     {
