@@ -372,8 +372,8 @@ namespace QUABEREL.Printer
 
         /// <summary>
         /// The variants below differ only in their SecurityPermission attribute and the method name
-        /// in the trace. The .NET 8 runtime does not enforce these attributes, so each works like
-        /// the plain Abort/Join above.
+        /// in the trace. Under full trust these attributes change nothing, so each works like the
+        /// plain Abort/Join above.
         /// </summary>
         [System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.Assert, ControlThread = true)]
         private bool KillTheThreadWithSecurityAssert(int device, int number, Thread thread)
@@ -874,10 +874,9 @@ namespace QUABEREL.Printer
                                     {
                                         if (arStatusThread[iLoop].ThreadItem != null)
                                         {
-                                            // On .NET 8 Thread.Abort throws
-                                            // PlatformNotSupportedException. The inner catch
-                                            // swallows it, so the slot is still nulled and the
-                                            // loop goes on.
+                                            // Where Thread.Abort is not supported it throws. The
+                                            // inner catch swallows that, so the slot is still
+                                            // nulled and the loop goes on.
                                             arStatusThread[iLoop].ThreadItem.Abort();
                                         }
                                         arStatusThread[iLoop].ThreadItem = null;
